@@ -13,9 +13,9 @@ public partial class AppSettings : ObservableObject
     /// Every field default here is also what a missing JSON property becomes, and what Load falls
     /// back to when the file is absent, unreadable or deserializes to null.
     /// </summary>
-    [ObservableProperty] private string _primaryLanguage = "English";
-    [ObservableProperty] private string _secondaryLanguage = "Chinese";
-    [ObservableProperty] private string _uiLanguage = "English";
+    [ObservableProperty] private string _primaryLanguage = Text.Languages.English;
+    [ObservableProperty] private string _secondaryLanguage = Text.Languages.Chinese;
+    [ObservableProperty] private string _uiLanguage = Text.Languages.English;
     [ObservableProperty] private bool _selectionBarEnabled = true;
     [ObservableProperty] private string _hotkey = "Ctrl+Q";
     [ObservableProperty] private List<ToolbarItemSetting> _toolbarItems = BarItems.CreateDefault();
@@ -30,7 +30,7 @@ public partial class AppSettings : ObservableObject
     [ObservableProperty] private bool _showTermImages;
     [ObservableProperty] private bool _neverTouchClipboard;
     [ObservableProperty] private bool _autoUpdateEnabled;
-    [ObservableProperty] private int _scheduleDefaultHour = ScheduleExtractor.DefaultHour;
+    [ObservableProperty] private int _scheduleDefaultHour = DateExtractor.DefaultHour;
     [ObservableProperty] private string _calendarTarget = CalendarTargets.Outlook;
     [ObservableProperty] private string _updateFeedUrl = "";
 

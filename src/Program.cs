@@ -9,6 +9,8 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // Velopack's install, update and uninstall hooks run here and may exit before any UI.
+        Velopack.VelopackApp.Build().Run();
         var app = new App();
         // InitializeComponent loads App.xaml resources before Run starts the dispatcher loop.
         app.InitializeComponent();

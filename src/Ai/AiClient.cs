@@ -1,4 +1,6 @@
+using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
@@ -262,7 +264,7 @@ public class AiClient
                 {
                     // error 是字符串 → flat-fallback `{"error": "..."}`，不是网关的结构化
                     // 错误事件（结构化体是 `error` 对象）。回退追加状态码（issue #94-8）。
-                    return LicenseService.ParseGatewayError(body)
+                    return (Exception?)LicenseService.ParseGatewayError(body)
                            ?? new InvalidOperationException($"AI 服务错误：{err.GetString()}（{(int)resp.StatusCode}）");
                 }
 

@@ -168,7 +168,7 @@ public static class AiLookupService
             .Split("||", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         return new LookupResult(
-            Text: Marker.Replace(raw, "").Trim(),
+            Content: Marker.Replace(raw, "").Trim(),
             Term: Get("TERM"),
             Phonetic: Get("PHONETIC"),
             Examples: GetList("EXAMPLES"),

@@ -923,7 +923,7 @@ public static class MarkdownRenderer
             {
                 // Equal bookends keep their background; only the deletions (red lines) or insertions
                 // (green lines) within the pair carry the darker highlight.
-                var kind = line.Kind == DiffLineKind.Removed ? DiffKind.Removed : DiffKind.Added;
+                var kind = line.Kind == DiffLineKind.Removed ? DiffKind.Deleted : DiffKind.Inserted;
                 var highlight = line.Kind == DiffLineKind.Removed
                     ? Brush("DiffRemovedHighlight", Color.FromRgb(255, 201, 201))
                     : Brush("DiffAddedHighlight", Color.FromRgb(168, 240, 192));

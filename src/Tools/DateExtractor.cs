@@ -10,6 +10,9 @@ internal static class DateExtractor
 {
     private const int MaxInputLength = 500;
     private const int MaxTextLength = 200;
+
+    /// <summary>The hour a schedule gets when its text names a day but no time.</summary>
+    public const int DefaultHour = 9;
     /// <summary>Most characters allowed between a date phrase and the time
     /// paired with it.</summary>
     private const int TimeSearchWindow = 12;
@@ -22,7 +25,7 @@ internal static class DateExtractor
     /// meaningful is left once the date and time are taken out. Among date
     /// hits the leftmost wins, then the longest.
     /// defaultHour applies when the text gives no time.</summary>
-    public static ScheduleCandidate? Extract(string? raw, DateTime now, int defaultHour = 9)
+    public static ScheduleCandidate? Extract(string? raw, DateTime now, int defaultHour = DefaultHour)
     {
         if (string.IsNullOrWhiteSpace(raw))
         {
