@@ -75,6 +75,17 @@ public partial class AppSettings : ObservableObject
     public static bool Exists => File.Exists(FilePath);
 
     /// <summary>
+    /// settings.json names its properties in camelCase ("gatewayUrl", "todoDefaultHour"); reading
+    /// ignores case so a hand-edited name still loads.
+    /// </summary>
+    private static readonly JsonSerializerOptions Json = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        PropertyNameCaseInsensitive = true,
+        WriteIndented = true,
+    };
+
+    /// <summary>
     /// Never throws: any read or parse failure yields fresh defaults, discarding the stored values.
     /// </summary>
     public static AppSettings Load()
@@ -84,7 +95,7 @@ public partial class AppSettings : ObservableObject
             if (File.Exists(FilePath))
             {
                 var json = File.ReadAllText(FilePath);
-                var settings = JsonSerializer.Deserialize<AppSettings>(json);
+                var settings = JsonSerializer.Deserialize<AppSettings>(json, Json);
                 if (settings != null)
                 {
                     // Normalizing on load keeps the rest of the app from seeing toolbar entries or
@@ -115,7 +126,7 @@ public partial class AppSettings : ObservableObject
         {
             var dir = Path.GetDirectoryName(FilePath)!;
             Directory.CreateDirectory(dir);
-            var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
+            var json = JsonSerializer.Serialize(this, Json);
             File.WriteAllText(FilePath, json);
         }
         catch { }

@@ -68,6 +68,11 @@ internal static class DateExtractor
         bool timeImplied = time is null && date?.ImpliedTime is null;
         TimeOnly hm = time?.Time ?? date?.ImpliedTime
             ?? new TimeOnly(Math.Clamp(defaultHour, 0, 23), 0);
+        // A bare clock after an evening word (今晚8点, tonight at 8) is in the evening.
+        if (time is not null && date?.ImpliedTime is { Hour: >= 12 } && hm.Hour is >= 1 and <= 11)
+        {
+            hm = hm.AddHours(12);
+        }
         var due = day.ToDateTime(hm);
 
         // If a repeating rule's time already passed, roll its first
