@@ -13,6 +13,7 @@ internal static class DateExtractor
 
     /// <summary>The hour a schedule gets when its text names a day but no time.</summary>
     public const int DefaultHour = 9;
+
     /// <summary>Most characters allowed between a date phrase and the time
     /// paired with it.</summary>
     private const int TimeSearchWindow = 12;
