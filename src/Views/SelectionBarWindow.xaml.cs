@@ -216,8 +216,9 @@ public partial class SelectionBarWindow : Window
     /// </summary>
     public void Reshow()
     {
-        // An already visible bar is left alone, so its auto-hide countdown is not extended.
-        if (IsVisible) return;
+        // An already visible bar is left alone, so its auto-hide countdown is not extended; a bar
+        // that ShowFor never placed stays unshown.
+        if (IsVisible || !_everShown) return;
         _autoHideTimer.Stop();
         _autoHideTimer.Start();
         Show();
