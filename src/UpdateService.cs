@@ -76,8 +76,14 @@ public sealed class UpdateService : IDisposable
     /// </summary>
     public bool UpdatePendingRestart => _downloaded is not null || _manager?.UpdatePendingRestart is not null;
 
+    /// <summary>
+    /// Runs at start and again on each change of the switch: turned off, the periodic check stops
+    /// and manual checks report it off, while an update already downloaded can still be applied.
+    /// </summary>
     public void Start()
     {
+        _timer?.Dispose();
+        _timer = null;
         if (!_settings.AutoUpdateEnabled)
         {
             _notReady = NotReadyReason.Disabled;
@@ -145,7 +151,7 @@ public sealed class UpdateService : IDisposable
     private async Task CheckInternalAsync(bool manual, bool wait, Action<string>? report = null)
     {
         var mgr = _manager;
-        if (mgr is null)
+        if (mgr is null || !_settings.AutoUpdateEnabled)
         {
             if (manual)
                 report?.Invoke(_notReady switch
@@ -304,27 +310,27 @@ public sealed class UpdateService : IDisposable
     private static string PackagesDir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Gardano", "packages");
 
+    /// <summary>
+    /// Checks the full package alone: Velopack builds it from the deltas when it used them, then
+    /// deletes every other package, the deltas among them.
+    /// </summary>
     private static void VerifyDownloadedPackages(UpdateInfo info)
     {
-        var assets = new List<VelopackAsset> { info.TargetFullRelease };
-        if (info.DeltasToTarget is not null) assets.AddRange(info.DeltasToTarget);
-        foreach (var asset in assets)
+        var asset = info.TargetFullRelease;
+        // Assumes Velopack stores packages under %LocalAppData%\Gardano\packages by file name.
+        var file = new FileInfo(Path.Combine(PackagesDir, asset.FileName));
+        if (!file.Exists)
+            throw new InvalidDataException($"package missing: {asset.FileName}");
+        if (file.Length != asset.Size)
+            throw new InvalidDataException($"package size mismatch: {asset.FileName} {file.Length} != {asset.Size}");
+        // When the feed gives no hash, only existence and size are checked; hex comparison
+        // ignores case.
+        if (!string.IsNullOrEmpty(asset.SHA256))
         {
-            // Assumes Velopack stores packages under %LocalAppData%\Gardano\packages by file name.
-            var file = new FileInfo(Path.Combine(PackagesDir, asset.FileName));
-            if (!file.Exists)
-                throw new InvalidDataException($"package missing: {asset.FileName}");
-            if (file.Length != asset.Size)
-                throw new InvalidDataException($"package size mismatch: {asset.FileName} {file.Length} != {asset.Size}");
-            // When the feed gives no hash, only existence and size are checked; hex comparison
-            // ignores case.
-            if (!string.IsNullOrEmpty(asset.SHA256))
-            {
-                using var stream = file.OpenRead();
-                var hex = Convert.ToHexString(SHA256.HashData(stream));
-                if (!hex.Equals(asset.SHA256, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException($"package sha256 mismatch: {asset.FileName}");
-            }
+            using var stream = file.OpenRead();
+            var hex = Convert.ToHexString(SHA256.HashData(stream));
+            if (!hex.Equals(asset.SHA256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException($"package sha256 mismatch: {asset.FileName}");
         }
     }
 
