@@ -691,6 +691,9 @@ public static class MarkdownRenderer
             case LiteralInline literal:
                 AddText(target, literal.Content.ToString());
                 break;
+            case HtmlEntityInline entity:
+                AddText(target, entity.Transcoded.ToString());
+                break;
             case EmphasisInline emphasis:
                 var span = new Span();
                 // "~~" means strikethrough, and any other double delimiter means bold. A single
@@ -816,6 +819,9 @@ public static class MarkdownRenderer
             {
                 case LiteralInline literal:
                     sb.Append(literal.Content.ToString());
+                    break;
+                case HtmlEntityInline entity:
+                    sb.Append(entity.Transcoded.ToString());
                     break;
                 case CodeInline code:
                     sb.Append(code.Content);

@@ -149,7 +149,8 @@ public static class CronExpression
         // Any character outside the cron literal set rejects the whole field.
         if (t.Length == 0 || !Literal.IsMatch(t)) return null;
         if (t == "*" || t == "?") { f.Any = true; return f; }
-        if (special)
+        // L, LW, L-n and nW belong to day-of-month; day-of-week reads only nL and n#k below.
+        if (special && max != 7)
         {
             if (t.Equals("LW", StringComparison.OrdinalIgnoreCase)) { f.LastWeekdayOfMonth = true; return f; }
             if (t.Equals("L", StringComparison.OrdinalIgnoreCase)) { f.Last = true; return f; }
@@ -439,7 +440,7 @@ public static class CronExpression
         var step = UniformStep(minutes);
         string body;
         // A single fixed second is folded into the clock text as HH:mm:ss. Any other second
-        // pattern is described separately below.
+        // pattern, or a nonzero one with no clock to fold into, is described separately below.
         int? sec = s.HasSeconds && !s.Second.Any && s.Second.Values.Count == 1 ? (int?)s.Second.Values.Min : null;
         if (s.Minute.Any && s.Hour.Any) body = "每分钟";
         else if (s.Minute.Any) body = PointText(hours, "点") + "期间每分钟";
@@ -449,7 +450,7 @@ public static class CronExpression
         else if (minutes.Count == 1) body = string.Join("、", hours.Select(h => Clock(h, minutes[0], sec)));
         else if (hours.Count == 1) body = string.Join("、", minutes.Select(m => Clock(hours[0], m, sec)));
         else body = PointText(hours, "点") + "的第 " + CollapseNums(minutes) + " 分钟";
-        if (s.HasSeconds && sec == null)
+        if (s.HasSeconds && (sec == null || (sec > 0 && !body.Contains(':'))))
         {
             var pre = s.Second.Any ? "每秒"
                 : IsFullStep(s.Second.Values.ToList(), 0) ? $"每 {UniformStep(s.Second.Values.ToList())} 秒"

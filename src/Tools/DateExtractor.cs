@@ -398,7 +398,7 @@ internal static class DateExtractor
         var hits = new List<TimeHit>();
         foreach (Match m in CnHm.Matches(t))
         {
-            if (ParseClock(int.Parse(m.Groups["h"].Value), int.Parse(m.Groups["m"].Value), null, null, out TimeOnly tm))
+            if (ParseClock(int.Parse(m.Groups["h"].Value), int.Parse(m.Groups["m"].Value), m.Groups["period"].Value, null, out TimeOnly tm))
             {
                 hits.Add(new TimeHit(m.Index, m.Length, tm));
             }
@@ -445,9 +445,11 @@ internal static class DateExtractor
         if (date is not null)
         {
             // Nearest candidate to the date phrase, within the search window.
-            return hits.Where(h => Near(h, date)).OrderBy(h => DistanceTo(h, date)).ThenBy(h => h.Start).FirstOrDefault();
+            return hits.Where(h => Near(h, date)).OrderBy(h => DistanceTo(h, date)).ThenBy(h => h.Start)
+                .ThenByDescending(h => h.Length).FirstOrDefault();
         }
-        return hits.OrderBy(h => h.Start).First();
+        // On a shared start the longer hit wins, so "3:30 pm" beats the bare "3:30" inside it.
+        return hits.OrderBy(h => h.Start).ThenByDescending(h => h.Length).First();
     }
 
     private static int DistanceTo(TimeHit h, DateHit d) =>
@@ -599,7 +601,13 @@ internal static class DateExtractor
             // Counts are clamped to 1..99; "每0天" becomes every 1 day.
             return Math.Clamp(v, 1, 99);
         }
-        // Chinese numerals longer than two characters (e.g. 二十) fail TryCnHour and fall back to 1.
+        // Numerals with 十 (十五, 二十, 三十五) are read here; any other that TryCnHour rejects falls
+        // back to 1.
+        int ten = s.IndexOf('十'), tens = 1;
+        if (ten >= 0 && (ten == 0 || TryCnHour(s[..ten], out tens)))
+        {
+            return Math.Clamp(tens * 10 + (ten + 1 < s.Length && TryCnHour(s[(ten + 1)..], out int ones) ? ones : 0), 1, 99);
+        }
         return Math.Clamp(TryCnHour(s, out int n) ? n : 1, 1, 99);
     }
 
@@ -825,7 +833,7 @@ internal static class DateExtractor
     private static readonly Regex EnEveryWeekday = new(@"\bevery\s+(?<wd>monday|tuesday|wednesday|thursday|friday|saturday|sunday|mon|tue|tues|wed|thu|thur|thurs|fri|sat|sun)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     /// <summary>day|week|month|year with an optional "every" prefix — only counted as
     /// a repeat when the match starts with "every".</summary>
-    private static readonly Regex EnEveryUnit = new(@"\b(?:every\s+(?<n>\d+|one|two|three|four|five|six|seven|eight|nine|ten|a|an)\s+)?(?<unit>days?|weeks?|months?|years?)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex EnEveryUnit = new(@"\b(?:every\s+(?:(?<n>\d+|one|two|three|four|five|six|seven|eight|nine|ten|a|an)\s+)?)?(?<unit>days?|weeks?|months?|years?)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex EnEveryWord = new(@"\b(?<word>daily|weekly|monthly|yearly|annually)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>2026-7-5 / 2026.7.5 / 2026年7月5日; valid day required via YearDay.</summary>
@@ -861,7 +869,7 @@ internal static class DateExtractor
     private static readonly Regex EnInterval = new(@"\b(?:in\s+(?<n>\d+|one|two|three|four|five|six|seven|eight|nine|ten|a|an)\s+(?<unit>days?|weeks?|months?|years?)|next\s+(?<unit2>week|month|year))\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex CnClock = new(@"(?<period>凌晨|清晨|早晨|早上|上午|中午|下午|傍晚|晚上|夜里)?\s*(?<h>\d{1,2}|[一二两三四五六七八九十]{1,3})\s*[点時时](?:(?<mi>\d{1,2})|(?<frac>半|一刻|三刻))?", RegexOptions.Compiled);
-    private static readonly Regex CnHm = new(@"(?<![\d:])(?<h>\d{1,2})[:：](?<m>\d{2})(?!\d)", RegexOptions.Compiled);
+    private static readonly Regex CnHm = new(@"(?:(?<period>凌晨|清晨|早晨|早上|上午|中午|下午|傍晚|晚上|夜里)\s*)?(?<![\d:])(?<h>\d{1,2})[:：](?<m>\d{2})(?!\d)", RegexOptions.Compiled);
     private static readonly Regex EnClock = new(@"(?:\bat\s+)?(?<h>\d{1,2})(?::(?<m>\d{2}))?\s*(?<ap>a\.?m\.?|p\.?m\.?)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex EnWordClock = new(@"\b(?:at\s+)?(?<w>noon|midnight)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 }

@@ -18,8 +18,8 @@ public static class QuickTools
     static readonly Regex RadixLiteral = new(
         @"^(?<sign>-?)(?:(?<prefix>0[xX]|0[bB]|0[oO])(?<pdigits>[0-9a-fA-F_]+)|(?<sdigits>[0-9][0-9a-fA-F]*)h)$",
         RegexOptions.Compiled);
-    static readonly Regex IdCard = new(@"^\d{17}[\dXx]$", RegexOptions.Compiled);
-    static readonly Regex Digits = new(@"^\d+$", RegexOptions.Compiled);
+    static readonly Regex IdCard = new(@"^[0-9]{17}[0-9Xx]$", RegexOptions.Compiled);
+    static readonly Regex Digits = new(@"^[0-9]+$", RegexOptions.Compiled);
     static readonly Regex Base64 = new(@"^[A-Za-z0-9+/]+={0,2}$", RegexOptions.Compiled);
     static readonly int[] IdWeights = { 7, 9, 10, 5, 8, 4, 2, 1, 6, 3, 7, 9, 10, 5, 8, 4, 2 };
     const string IdCheckCodes = "10X98765432";

@@ -7,8 +7,8 @@ internal static class ScheduleDisplay
 
     public static string When(DateTime due, DateTime? end, bool allDay, RepeatRule? repeat)
     {
-        // Any repeat other than Once shows the rule in place of the date.
-        string day = repeat is not null and not { Kind: RepeatKind.Once } ? Repeat(repeat) : Day(due);
+        // Any repeat other than None or Once shows the rule in place of the date.
+        string day = repeat is not null and not { Kind: RepeatKind.None or RepeatKind.Once } ? Repeat(repeat) : Day(due);
         string span = allDay
             ? Loc.T("Schedule_AllDay")
             : end is { } e && e > due ? $"{due:HH:mm}–{e:HH:mm}" : due.ToString("HH:mm");

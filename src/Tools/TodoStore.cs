@@ -283,7 +283,9 @@ internal sealed class ScheduleStore
                     store._schedules.AddRange(model.Schedules.Where(t => !string.IsNullOrEmpty(t.Id)));
             }
         }
-        catch { /* corrupt file — start with an empty list */ }
+        // Only a corrupt file starts the list empty; a read that fails (a locked file) throws, so
+        // the next use loads again and no save overwrites the intact file.
+        catch (JsonException) { /* corrupt file — start with an empty list */ }
         return store;
     }
 

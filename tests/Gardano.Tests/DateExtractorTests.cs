@@ -21,6 +21,9 @@ public class DateExtractorTests
         Assert.Equal(new DateTime(2026, 3, 20, 16, 30, 0), en.Due);
         Assert.Equal("next friday at 4:30pm", en.Matched);
         Assert.False(en.AllDay);
+        // An h:mm clock keeps its am/pm suffix or the period word before it.
+        Assert.Equal(new DateTime(2026, 3, 10, 15, 30, 0), DateExtractor.Extract("call mom 3:30 pm", Now)!.Due);
+        Assert.Equal(new DateTime(2026, 3, 11, 15, 30, 0), DateExtractor.Extract("明天下午3:30开会", Now)!.Due);
 
         // A day without a time takes the caller's default hour, or, today, the next 5-minute mark.
         var noTime = DateExtractor.Extract("后天 交房租", Now, defaultHour: 7)!;
@@ -39,6 +42,8 @@ public class DateExtractorTests
 
         var every = DateExtractor.Extract("water the plants every 2 days", Now)!;
         Assert.Equal((RepeatKind.Daily, 2), (every.Repeat.Kind, every.Repeat.Interval));
+        var daily = DateExtractor.Extract("stretch every day", Now)!;
+        Assert.Equal((RepeatKind.Daily, 1), (daily.Repeat.Kind, daily.Repeat.Interval));
 
         var past = DateExtractor.Extract("2025-12-01 交报告", Now)!;
         Assert.True(past.Past);
