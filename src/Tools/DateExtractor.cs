@@ -83,9 +83,8 @@ internal static class DateExtractor
             due = ScheduleRepeat.NextDue(due, r) ?? due;
         }
 
-        // One-shot with no time at all means "later today, if still useful":
-        // keep it (nudge to ≥5 min out), never silently roll it off into
-        // tomorrow.
+        // A time-only phrase whose time has already passed today gives no
+        // candidate; it is never silently rolled off into tomorrow.
         if (date is null && due <= now)
         {
             return null;
@@ -469,23 +468,21 @@ internal static class DateExtractor
             || period is "下午" or "傍晚" or "晚上" or "夜里";
         bool am = ampm?.Replace(".", "").StartsWith("a", StringComparison.OrdinalIgnoreCase) == true
             || period is "凌晨" or "清晨" or "早晨" or "早上" or "上午";
-        // TimeSearchWindow is 12 here, so this turns 12 a.m. into hour 0; changing the window
-        // constant would also change this clock arithmetic.
-        if (hour == TimeSearchWindow && am)
+        // 12 a.m. is hour 0.
+        if (hour == 12 && am)
         {
             hour = 0;
         }
         if (hour is >= 1 and <= 11 && pm)
         {
-            // Adds 12 through TimeSearchWindow, so 3 p.m. or 下午3点 becomes 15; 12 p.m. is already
-            // in range and stays 12.
-            hour += TimeSearchWindow;
+            // 3 p.m. or 下午3点 becomes 15; 12 p.m. is already in range and stays 12.
+            hour += 12;
         }
         // 中午 with a morning-range hour is read as afternoon: 中午1点 gives 13:00, while 中午12点 stays
         // 12:00.
         if (period == "中午" && hour is >= 1 and <= 11)
         {
-            hour += TimeSearchWindow;
+            hour += 12;
         }
         if (hour is < 0 or > 23)
         {
@@ -505,8 +502,7 @@ internal static class DateExtractor
         bool pendingSpace = false;
         foreach (char c in raw)
         {
-            bool ws = c is ' ' or '\t' or '\r' or '\n';
-            if (ws)
+            if (c is ' ' or '\t' or '\r' or '\n')
             {
                 pendingSpace = true;
                 continue;
@@ -659,9 +655,8 @@ internal static class DateExtractor
         if (s.Length == 2 && s[0] == '十')
         {
             value = 10 + Digit(s[1]);
-            // Uses TimeSearchWindow (12) as the upper bound, so 十一 and 十二 pass; a second character
-            // outside 一–九 adds 0 and yields 十 = 10.
-            return value > 0 && value <= TimeSearchWindow;
+            // 十一 and 十二 pass; a second character outside 一–九 adds 0 and yields 十 = 10.
+            return value > 0 && value <= 12;
         }
         if (s.Length == 1)
         {
@@ -845,8 +840,8 @@ internal static class DateExtractor
     /// <summary>7/5 or 7-5 not inside a longer digit/slash run; a trailing
     /// 的/%/人 reads as a ratio or count, not a date.</summary>
     private static readonly Regex AbsBareMonthDay = new(@"(?<![\d/])(?<m>\d{1,2})\s*[/\-]\s*(?<d>\d{1,2})(?![\d/])(?!\s*[的%％人])", RegexOptions.Compiled);
-    private static readonly Regex AbsEnMonthDay = new(@"\b(?<mon>january|jan|february|feb|march|mar|april|apr|may|june|jun|july|jul|august|aug|september|sept|sep|october|oct|november|nov|december|dec)\.?\s+(?<d>\d{1,2})(?:st|nd|rd|th)?(?:\s*,?\s*(?<y>\d{4}))?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex AbsEnDayMonth = new(@"\b(?<d>\d{1,2})(?:st|nd|rd|th)?\s+(?<mon>january|jan|february|feb|march|mar|april|apr|may|june|jun|july|jul|august|aug|september|sept|sep|october|oct|november|nov|december|dec)\.?(?:\s*,?\s*(?<y>\d{4}))?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex AbsEnMonthDay = new($@"\b(?<mon>{MonthNames})\.?\s+(?<d>\d{{1,2}})(?:st|nd|rd|th)?(?:\s*,?\s*(?<y>\d{{4}}))?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex AbsEnDayMonth = new($@"\b(?<d>\d{{1,2}})(?:st|nd|rd|th)?\s+(?<mon>{MonthNames})\.?(?:\s*,?\s*(?<y>\d{{4}}))?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>word, day offset, past flag, hour. Longest word first at each
     /// position (the scanner takes the leftmost start, then the longest).
