@@ -43,7 +43,7 @@ internal static class BarGate
     /// Precedence: window-moved beats layout beats sizing cursor beats text
     /// cursor, because a title-bar drag also reports layout movement.
     /// </summary>
-    public static Result Free(
+    public static Result Classify(
         bool windowMoved,
         bool layoutResized,
         bool sizingCursor,
@@ -84,7 +84,7 @@ internal static class BarGate
     /// wins when it has one. Without either, the verify replay runs only for
     /// a press without movement whose own cursor was the text I-beam.
     /// </summary>
-    /// <param name="verdict"><see cref="Free"/>'s release-time verdict.</param>
+    /// <param name="verdict"><see cref="Classify"/>'s release-time verdict.</param>
     /// <param name="a11yHasSelection">
     /// The UIA read's answer, or <c>null</c> when it had none.
     /// </param>

@@ -96,15 +96,15 @@ internal static class BarPlacement
                 return (position, side);
         // When no side fits fully, it picks the side with the most space (ties go to the earlier
         // entry) and clamps; the popup may then overlap the selection.
-        Span<(Side side, double space)> best =
+        Span<(Side side, double space)> spaces =
         [
             (Side.Right, workArea.Right - selection.Right),
             (Side.Left, selection.Left - workArea.Left),
             (Side.Below, workArea.Bottom - selection.Bottom),
             (Side.Above, selection.Top - workArea.Top),
         ];
-        var chosen = best[0];
-        foreach (var candidate in best)
+        var chosen = spaces[0];
+        foreach (var candidate in spaces)
             if (candidate.space > chosen.space) chosen = candidate;
         return (Clamp(Candidate(chosen.side, selection, popup), popup, workArea), chosen.side);
     }

@@ -122,7 +122,7 @@ public partial class PinWindow : Window
         ApplyScale(); // apply size-based font before the first layout/clamp pass
         var dpi = VisualTreeHelper.GetDpi(this);
         // WorkArea comes back in physical pixels, Left/Top in DIPs: divide by the monitor's DPI.
-        var wa = global::Gardano.Interop.ScreenHelper.GetWorkAreaAt(_physicalAnchor);
+        var wa = Gardano.Interop.ScreenHelper.GetWorkAreaAt(_physicalAnchor);
         _workArea = wa;
         // The 48 px are reserved from the work-area height before converting to DIPs; at 150%
         // scaling a 1040 px work area gives (1040 - 48) / 1.5 = 661 DIPs.
@@ -132,10 +132,10 @@ public partial class PinWindow : Window
         var h = ActualHeight * dpi.DpiScaleY;
         // The inner Max keeps the upper bound at or above the lower one when the window is wider
         // than the work area; the pin then sits 8 px from the left edge.
-        var pl = Math.Clamp(_physicalAnchor.X, wa.Left + 8, Math.Max(wa.Left + 8, wa.Right - w - 8));
-        var pt = Math.Clamp(_physicalAnchor.Y, wa.Top + 8, Math.Max(wa.Top + 8, wa.Bottom - h - 8));
-        Left = pl / dpi.DpiScaleX;
-        Top = pt / dpi.DpiScaleY;
+        var physicalLeft = Math.Clamp(_physicalAnchor.X, wa.Left + 8, Math.Max(wa.Left + 8, wa.Right - w - 8));
+        var physicalTop = Math.Clamp(_physicalAnchor.Y, wa.Top + 8, Math.Max(wa.Top + 8, wa.Bottom - h - 8));
+        Left = physicalLeft / dpi.DpiScaleX;
+        Top = physicalTop / dpi.DpiScaleY;
     }
 
     /// <summary>Fits the height to the content, capped by the screen; when expanded, the height
@@ -186,10 +186,10 @@ public partial class PinWindow : Window
         double max = _maxHeightDip;
         if (_workArea.Height > 0) // _workArea is the pin's screen — captured at PlaceFirstTime
         {
-            var d = VisualTreeHelper.GetDpi(this);
+            var dpi = VisualTreeHelper.GetDpi(this);
             // Work-area pixels are turned into DIPs and the current Top is subtracted, so a pin
             // placed low on its screen gets a smaller ceiling than one placed near the top.
-            max = Math.Min(max, (_workArea.Bottom - 8) / d.DpiScaleY - Top);
+            max = Math.Min(max, (_workArea.Bottom - 8) / dpi.DpiScaleY - Top);
         }
         return Math.Max(72, max);
     }

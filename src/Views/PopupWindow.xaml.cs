@@ -63,9 +63,9 @@ public partial class PopupWindow : Window
         var (position, side) = BarPlacement.PlacePopup(ToDips(_physicalSelection),
             size, ToDips(ScreenHelper.GetWorkAreaAt(anchor)), _side);
         _side = side;
-        var own = VisualTreeHelper.GetDpi(this);
-        Left = position.X * dpi / own.DpiScaleX;
-        Top = position.Y * dpi / own.DpiScaleY;
+        var ownDpi = VisualTreeHelper.GetDpi(this);
+        Left = position.X * dpi / ownDpi.DpiScaleX;
+        Top = position.Y * dpi / ownDpi.DpiScaleY;
     }
 
     protected override void OnPreviewKeyDown(KeyEventArgs e)

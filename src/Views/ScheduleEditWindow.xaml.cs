@@ -114,22 +114,22 @@ public partial class ScheduleEditWindow : Window
         if (end is { } en) EndMinuteCombo.SelectedIndex = en.Minute;
 
         // An AI/parsed offset that isn't one of the presets still gets a slot.
-        var ri = _remindValues.IndexOf(remindBefore);
-        if (ri < 0 && remindBefore is { } custom)
+        var remindIndex = _remindValues.IndexOf(remindBefore);
+        if (remindIndex < 0 && remindBefore is { } custom)
         {
             // Custom offsets go in at index 1, just after "don't remind", and _remindValues gets
             // the same insert so both lists keep matching indexes.
             RemindCombo.Items.Insert(1, string.Format(Loc.T("Schedule_RemindMinutesFmt"), custom));
             _remindValues.Insert(1, custom);
-            ri = 1;
+            remindIndex = 1;
         }
-        RemindCombo.SelectedIndex = ri < 0 ? 0 : ri;
+        RemindCombo.SelectedIndex = remindIndex < 0 ? 0 : remindIndex;
 
-        var lri = 0;
+        var repeatIndex = 0;
         if (repeat is { } r)
             for (var i = 0; i < RepeatItems.Length; i++)
-                if (RepeatItems[i].Kind == r.Kind) { lri = i; break; }
-        RepeatCombo.SelectedIndex = lri;
+                if (RepeatItems[i].Kind == r.Kind) { repeatIndex = i; break; }
+        RepeatCombo.SelectedIndex = repeatIndex;
         SyncEndRow();
     }
 

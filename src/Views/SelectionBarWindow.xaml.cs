@@ -24,7 +24,7 @@ public partial class SelectionBarWindow : Window
     /// <summary>提示浮层的自动关闭时间。</summary>
     private const int HintSeconds = 2;
 
-    /// <summary>每个条目错开按钮淡入的节拍。</summary>
+    /// <summary>第一个按钮开始淡入前的延迟。</summary>
     private const int ItemFadeDelayMs = 140;
     /// <summary>按钮淡入的时长。</summary>
     private const int ItemFadeMs = 220;
@@ -139,8 +139,8 @@ public partial class SelectionBarWindow : Window
         // Without an anchor the active end is assumed to be at the end of the selection.
         var activeEndAtStart = physicalAnchor is { } a
                                && BarPlacement.ActiveEndAtStart(firstLine, lastLine, new Point(a.X / dpi, a.Y / dpi));
-        var physical = BarPlacement.Place(firstLine, lastLine, size, work, activeEndAtStart);
-        physical = new Point(physical.X * dpi, physical.Y * dpi);
+        var placed = BarPlacement.Place(firstLine, lastLine, size, work, activeEndAtStart);
+        var physical = new Point(placed.X * dpi, placed.Y * dpi);
 
         // On the first showing the window has no rendered size yet, so it is parked far off screen
         // and moved into place only after ContentRendered; the handler unsubscribes itself so it
@@ -189,12 +189,12 @@ public partial class SelectionBarWindow : Window
         if (hwnd == IntPtr.Zero)
             return;
         // 工具窗口、不抢焦点。
-        var ex = User32.GetWindowLongPtr(hwnd, User32.GWL_EXSTYLE);
+        var exStyle = User32.GetWindowLongPtr(hwnd, User32.GWL_EXSTYLE);
         // The existing extended style is kept and only the tool-window and no-activate bits are
         // added, so the bar stays out of Alt+Tab and does not take focus from the source
         // application.
         User32.SetWindowLongPtr(hwnd, User32.GWL_EXSTYLE,
-            ex | User32.WS_EX_TOOLWINDOW | User32.WS_EX_NOACTIVATE);
+            exStyle | User32.WS_EX_TOOLWINDOW | User32.WS_EX_NOACTIVATE);
     }
 
     /// <summary>当前显示所对应的选区矩形（物理像素）。</summary>
