@@ -78,9 +78,9 @@ public static class DebugLog
         var info = new FileInfo(logPath);
         if (info.Exists && info.Length > MaxLogBytes)
         {
-            var tail = File.ReadAllText(logPath);
+            var content = File.ReadAllText(logPath);
             // Cuts at the character midpoint, so the first kept line may start mid-entry.
-            File.WriteAllText(logPath, "[... 旧日志已截断 ...]\n" + tail[(tail.Length / 2)..]);
+            File.WriteAllText(logPath, "[... 旧日志已截断 ...]\n" + content[(content.Length / 2)..]);
         }
         File.AppendAllText(logPath, text);
     }

@@ -383,7 +383,7 @@ public class AiClient
                                                      CancellationToken ct)
     {
         var json = await resp.Content.ReadAsStringAsync(ct);
-        var text = ReadField(json);
+        var text = ReadMessage(json);
         if (!string.IsNullOrEmpty(text))
         {
             onDelta?.Invoke(text);
@@ -421,7 +421,7 @@ public class AiClient
     }
 
     /// <summary>解析非流式整包响应里的 content。</summary>
-    private static string? ReadField(string json)
+    private static string? ReadMessage(string json)
     {
         try
         {

@@ -98,11 +98,11 @@ public static class AiLookupService
         };
         string raw;
         if (IsConfigured(settings))
-            raw = await GatewayLookup.StreamAsync(settings, payload, onDelta, null, null, ct);
+            raw = await GatewayLookup.StreamAsync(settings, payload, onDelta, ct: ct);
         else
         {
             var productPayload = new { text, mode = "schedule", localTime, lang = "schedule", primaryLanguage = settings.PrimaryLanguage, secondaryLanguage = settings.SecondaryLanguage, productCode = settings.ProductCode };
-            raw = await GatewayLookup.TrialStreamAsync(settings, productPayload, onDelta, null, null, ct);
+            raw = await GatewayLookup.TrialStreamAsync(settings, productPayload, onDelta, ct: ct);
         }
         return ParseSchedule(raw, text);
     }
@@ -209,10 +209,10 @@ public static class AiLookupService
         int end = open > close ? open : raw.Length;   // 未闭合的 << 之后是待定分片块
         // Complete markers are removed first, then complete <img> tags, then any trailing partial
         // tag.
-        var completeStripped = CompleteImgTag.Replace(Marker.Replace(raw.Substring(0, end), ""), "");
-        var partial = PartialImgTag.Match(completeStripped);
-        if (partial.Success) completeStripped = completeStripped.Substring(0, partial.Index);
-        return completeStripped.Trim();
+        var visible = CompleteImgTag.Replace(Marker.Replace(raw.Substring(0, end), ""), "");
+        var partial = PartialImgTag.Match(visible);
+        if (partial.Success) visible = visible.Substring(0, partial.Index);
+        return visible.Trim();
     }
 
     /// <summary>兜底：模型把 URL、语言前缀、引号一并塞进 WIKI: 时剥干净，免得 en.wikipedia.org/wiki/... 长尾原样显示。</summary>

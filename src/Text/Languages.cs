@@ -93,10 +93,10 @@ public static class Languages
         if (trimmed.EndsWith('.') && trimmed.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length >= 3)
             return true;
         // Eight or more characters of a space-less script read as a sentence too.
-        int han = 0;
+        int cjk = 0;
         foreach (char c in trimmed)
-            if (IsHan(c) || IsKana(c) || IsHangul(c)) han++;
-        return han >= 8;
+            if (IsHan(c) || IsKana(c) || IsHangul(c)) cjk++;
+        return cjk >= 8;
     }
 
     /// <summary>

@@ -258,7 +258,7 @@ public static class MarkdownRenderer
     /// <summary>Pronunciation guide as a chip, e.g. "/prəˌnʌn.siˈeɪ.ʃən/".</summary>
     private static BlockUIContainer PhoneticChip(string phonetic)
     {
-        var container = new BlockUIContainer(new Border
+        return new BlockUIContainer(new Border
         {
             Background = Brush("CodeBackgroundBrush", Color.FromRgb(244, 244, 246)),
             BorderBrush = Brush("CodeBorderBrush", Color.FromArgb(0x1A, 0, 0, 0)),
@@ -279,7 +279,6 @@ public static class MarkdownRenderer
             // alignment keeps the chip from stretching to full width.
             Margin = new Thickness(0, 0, 0, 8),
         };
-        return container;
     }
 
     private static Paragraph TranslationHead(string translation) => new(new Run(translation))
@@ -382,9 +381,9 @@ public static class MarkdownRenderer
         if (sources is not { Count: > 0 }) return;
 
         // Only sources the reply actually cites get a footer entry; with none cited there is no footer.
-        var cited = string.Join("\n", doc.Blocks.SelectMany(BlockText));
+        var bodyText = string.Join("\n", doc.Blocks.SelectMany(BlockText));
         var referenced = sources
-            .Where(s => s.Index > 0 && cited.Contains($"[{s.Index}]"))
+            .Where(s => s.Index > 0 && bodyText.Contains($"[{s.Index}]"))
             .OrderBy(s => s.Index)
             .ToList();
         if (referenced.Count == 0) return;
@@ -666,7 +665,7 @@ public static class MarkdownRenderer
 
             var paragraph = new Paragraph
             {
-                Margin = new Thickness(indent * 14, first ? 6 : 0, 0, first ? 4 : 4),
+                Margin = new Thickness(indent * 14, first ? 6 : 0, 0, 4),
                 LineHeight = BodyLineHeight,
                 FontSize = CiteFontSize,
             };

@@ -172,18 +172,18 @@ public static class CronExpression
             {
                 if (p.Length > 1 && (p.EndsWith('L') || p.EndsWith('l')))
                 {
-                    if (!TryNum(p[..^1], out var dy, names)) return null;
+                    if (!TryNum(p[..^1], out var dow, names)) return null;
                     // % 7 folds 7 into 0 so that "7L" means the last Sunday.
-                    f.LastDow = dy % 7;
+                    f.LastDow = dow % 7;
                     continue;
                 }
                 if (p.Contains('#'))
                 {
-                    var ab = p.Split('#');
+                    var parts = p.Split('#');
                     // NumberStyles.None rejects signs and whitespace, so "#-1" or "# 2" fails. The
                     // occurrence must be 1 to 5.
-                    if (ab.Length != 2 || !TryNum(ab[0], out var dn, names) || !int.TryParse(ab[1], NumberStyles.None, CultureInfo.InvariantCulture, out var nth) || nth is < 1 or > 5) return null;
-                    f.NthDow = dn % 7; f.Nth = nth;
+                    if (parts.Length != 2 || !TryNum(parts[0], out var dow, names) || !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var nth) || nth is < 1 or > 5) return null;
+                    f.NthDow = dow % 7; f.Nth = nth;
                     continue;
                 }
             }
@@ -286,14 +286,14 @@ public static class CronExpression
 
     private static bool DayMatch(Schedule s, DateTime date)
     {
-        var dom = s.Day.Any;
-        var dow = s.Week.Any;
+        var domAny = s.Day.Any;
+        var dowAny = s.Week.Any;
         // When both day-of-month and day-of-week are restricted, a date matches if either one
         // matches. When one is "*" or "?", only the other one is checked. When both are, every day
         // matches.
-        return !dom && !dow ? DomMatch(s.Day, date) || DowMatch(s.Week, date)
-            : dom ? DowMatch(s.Week, date)
-            : dow ? DomMatch(s.Day, date)
+        return !domAny && !dowAny ? DomMatch(s.Day, date) || DowMatch(s.Week, date)
+            : domAny ? DowMatch(s.Week, date)
+            : dowAny ? DomMatch(s.Day, date)
             : true;
     }
 
@@ -321,12 +321,12 @@ public static class CronExpression
 
     private static DateTime NearestWeekday(DateTime t, int last)
     {
-        var day = t.Day - 1;
-        var lastRem = last - t.Day;
+        var daysBefore = t.Day - 1;
+        var daysAfter = last - t.Day;
         return t.DayOfWeek switch
         {
-            DayOfWeek.Sunday => lastRem >= 1 ? t.AddDays(1) : t.AddDays(-2),
-            DayOfWeek.Saturday => day >= 1 ? t.AddDays(-1) : t.AddDays(2),
+            DayOfWeek.Sunday => daysAfter >= 1 ? t.AddDays(1) : t.AddDays(-2),
+            DayOfWeek.Saturday => daysBefore >= 1 ? t.AddDays(-1) : t.AddDays(2),
             _ => t,
         };
     }
@@ -337,11 +337,11 @@ public static class CronExpression
         var last = DateTime.DaysInMonth(d.Year, d.Month);
         if (f.LastDow >= 0)
         {
-            var firstDow = (int)new DateTime(d.Year, d.Month, last).DayOfWeek;
-            // The variable holds the weekday of the month's last day. Stepping back (thatDow -
+            var lastDayDow = (int)new DateTime(d.Year, d.Month, last).DayOfWeek;
+            // The weekday of the month's last day. Stepping back (lastDayDow -
             // target + 7) % 7 days gives the last target weekday. Example: day 31 is Wednesday (3)
             // and the target is Friday (5), so (3 - 5 + 7) % 7 = 5 and the result is the 26th.
-            return d.Day == last - ((firstDow - f.LastDow + 7) % 7);
+            return d.Day == last - ((lastDayDow - f.LastDow + 7) % 7);
         }
         if (f.NthDow >= 0)
         {
@@ -441,7 +441,7 @@ public static class CronExpression
         string body;
         // A single fixed second is folded into the clock text as HH:mm:ss. Any other second
         // pattern, or a nonzero one with no clock to fold into, is described separately below.
-        int? sec = s.HasSeconds && !s.Second.Any && s.Second.Values.Count == 1 ? (int?)s.Second.Values.Min : null;
+        int? sec = s.HasSeconds && !s.Second.Any && s.Second.Values.Count == 1 ? s.Second.Values.Min : null;
         if (s.Minute.Any && s.Hour.Any) body = "每分钟";
         else if (s.Minute.Any) body = PointText(hours, "点") + "期间每分钟";
         else if (s.Hour.Any) body = stepped ? $"每 {step} 分钟" : "每小时的第 " + CollapseNums(minutes) + " 分钟";

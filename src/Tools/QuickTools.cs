@@ -45,19 +45,19 @@ public static class QuickTools
 
     static QuickToolResult? Color(string t)
     {
-        var h = HexColor.Match(t);
+        var hexMatch = HexColor.Match(t);
         // A 3-digit form is doubled per channel, so "#abc" becomes "#aabbcc". For an 8-digit form,
         // FromRgb reads only the first six digits, so the alpha pair is kept in the shown HEX but
         // left out of RGB and HSL.
-        if (h.Success) return FromRgb(Expand(h.Groups["hex"].Value));
-        var r = RgbColor.Match(t);
+        if (hexMatch.Success) return FromRgb(Expand(hexMatch.Groups["hex"].Value));
+        var rgbMatch = RgbColor.Match(t);
         // Each channel must be 0–255. The regex allows up to 999, so this check is what rejects
         // "rgb(300,0,0)". The optional alpha group is matched but never used.
-        if (r.Success
-            && int.TryParse(r.Groups["r"].Value, out var rr) && rr <= 255
-            && int.TryParse(r.Groups["g"].Value, out var gg) && gg <= 255
-            && int.TryParse(r.Groups["b"].Value, out var b) && b <= 255)
-            return FromRgb($"#{rr:X2}{gg:X2}{b:X2}");
+        if (rgbMatch.Success
+            && int.TryParse(rgbMatch.Groups["r"].Value, out var r) && r <= 255
+            && int.TryParse(rgbMatch.Groups["g"].Value, out var g) && g <= 255
+            && int.TryParse(rgbMatch.Groups["b"].Value, out var b) && b <= 255)
+            return FromRgb($"#{r:X2}{g:X2}{b:X2}");
         return null;
     }
 
@@ -67,11 +67,11 @@ public static class QuickTools
 
     static QuickToolResult FromRgb(string hex)
     {
-        int rr = Convert.ToInt32(hex.Substring(1, 2), 16);
-        int gg = Convert.ToInt32(hex.Substring(3, 2), 16);
+        int r = Convert.ToInt32(hex.Substring(1, 2), 16);
+        int g = Convert.ToInt32(hex.Substring(3, 2), 16);
         int b = Convert.ToInt32(hex.Substring(5, 2), 16);
-        var (hh, ss, ll) = ToHsl(rr, gg, b);
-        string detail = $"**颜色**\n\n- HEX `{hex}`\n- RGB `rgb({rr}, {gg}, {b})`\n- HSL `hsl({hh}, {ss}%, {ll}%)`";
+        var (h, s, l) = ToHsl(r, g, b);
+        string detail = $"**颜色**\n\n- HEX `{hex}`\n- RGB `rgb({r}, {g}, {b})`\n- HSL `hsl({h}, {s}%, {l}%)`";
         return new QuickToolResult("颜色", detail, hex);
     }
 
@@ -317,9 +317,9 @@ public static class QuickTools
         {
             // Converts the base64url alphabet to standard base64. Unlike DecodeBase64, this does
             // not filter the result for readability.
-            var b = s.Replace('-', '+').Replace('_', '/');
-            b = b.PadRight((b.Length + 3) / 4 * 4, '=');
-            return Encoding.UTF8.GetString(Convert.FromBase64String(b));
+            var base64 = s.Replace('-', '+').Replace('_', '/');
+            base64 = base64.PadRight((base64.Length + 3) / 4 * 4, '=');
+            return Encoding.UTF8.GetString(Convert.FromBase64String(base64));
         }
         catch { return null; }
     }
