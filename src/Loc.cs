@@ -9,11 +9,11 @@ public static class Loc
     /// Starts as zh-CN and is only ever set to a member of Text.Languages.All or back to zh-CN, so
     /// Strings.{Current}.xaml always names a known dictionary.
     /// </summary>
-    public static string Current { get; private set; } = "zh-CN";
+    public static string Current { get; private set; } = Text.Languages.Chinese;
 
     public static void Apply(string language)
     {
-        Current = Text.Languages.All.Contains(language) ? language : "zh-CN";
+        Current = Text.Languages.All.Contains(language) ? language : Text.Languages.Chinese;
         var app = Application.Current;
         if (app is null) return;
         var path = $"/Gardano;component/Themes/Strings.{Current}.xaml";

@@ -5,7 +5,7 @@ internal sealed record ScheduleCandidate(
     string Matched,
     DateTime Due,
     bool AllDay,
-    RepeatRule Repeat,
+    RepeatRule? Repeat,
     bool Past,
     DateTime? End = null,
     int? RemindBefore = null)

@@ -61,7 +61,7 @@ internal static class ScheduleRepeat
                     for (int step = 1; step <= 7; step++)
                     {
                         DateTime cand = previousDue.AddDays(step);
-                        if (((ReadOnlySpan<DayOfWeek>)days).Contains(cand.DayOfWeek))
+                        if (days.Contains(cand.DayOfWeek))
                             return cand;
                     }
                     return previousDue.AddDays(7);
@@ -118,7 +118,7 @@ internal static class ScheduleRepeat
         {
             RepeatKind.Daily => (d - origin).Days % n == 0,
             RepeatKind.Weekly when rule.Weekdays is { Length: > 0 } =>
-                ((ReadOnlySpan<DayOfWeek>)rule.Weekdays).Contains(d.DayOfWeek),
+                rule.Weekdays.Contains(d.DayOfWeek),
             RepeatKind.Weekly => (d - origin).Days % (7 * n) == 0,
             RepeatKind.Monthly =>
                 ((d.Year - origin.Year) * 12 + d.Month - origin.Month) % n == 0

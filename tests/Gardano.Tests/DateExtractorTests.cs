@@ -37,13 +37,13 @@ public class DateExtractorTests
         // Tuesday 08:00 has already gone today, so the first occurrence is next Tuesday.
         var weekly = DateExtractor.Extract("每周二早上8点跑步", Now)!;
         Assert.Equal(new DateTime(2026, 3, 17, 8, 0, 0), weekly.Due);
-        Assert.Equal(RepeatKind.Weekly, weekly.Repeat.Kind);
+        Assert.Equal(RepeatKind.Weekly, weekly.Repeat!.Kind);
         Assert.Equal([DayOfWeek.Tuesday], weekly.Repeat.Weekdays!);
 
         var every = DateExtractor.Extract("water the plants every 2 days", Now)!;
-        Assert.Equal((RepeatKind.Daily, 2), (every.Repeat.Kind, every.Repeat.Interval));
+        Assert.Equal((RepeatKind.Daily, 2), (every.Repeat!.Kind, every.Repeat.Interval));
         var daily = DateExtractor.Extract("stretch every day", Now)!;
-        Assert.Equal((RepeatKind.Daily, 1), (daily.Repeat.Kind, daily.Repeat.Interval));
+        Assert.Equal((RepeatKind.Daily, 1), (daily.Repeat!.Kind, daily.Repeat.Interval));
 
         var past = DateExtractor.Extract("2025-12-01 交报告", Now)!;
         Assert.True(past.Past);
